@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Microsoft.Extensions.CommandLineUtils;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System.ComponentModel.Design;
