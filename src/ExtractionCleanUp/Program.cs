@@ -21,7 +21,7 @@ namespace ToolsResearch
 
         Dictionary<string, string> localVariables = new Dictionary<string, string>();
 
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
             var app = new CommandLineApplication(throwOnUnexpectedArg: true);
             app.Name = "SQLServer DDLS CleanUp Tool";
@@ -89,7 +89,7 @@ namespace ToolsResearch
 
 
 
-            app.Execute(args);
+            return app.Execute(args);
         }
 
     }

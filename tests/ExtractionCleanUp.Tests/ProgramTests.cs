@@ -60,6 +60,7 @@ SELECT 1;
 
             var run = Run("-i", Path.Combine(root, "in"), "-o", output);
 
+            Assert.Equal(0, run.exitCode);
             string Extracted(string path) => File.ReadAllText(Path.Combine(output, path));
             Assert.Equal("CREATE TABLE dbo.Customers (Id INT NOT NULL, [Name] NVARCHAR(100));", Extracted("table/dbo/customers.sql"));
             Assert.StartsWith("CREATE VIEW [Sales].[Top Customers]", Extracted("view/sales/topcustomers.sql"));
@@ -77,6 +78,24 @@ SELECT 1;
             Assert.Equal("FILENAME|ERRORS|EXTRACTED|FILES", report[0]);
             Assert.Contains($"{bad}|1|0|", report);
             Assert.Contains(report, row => row.StartsWith($"{good}|0|7|") && row.Contains(Path.Combine(output, "table", "dbo", "dynamic.sql")));
+        }
+
+        [Theory]
+        [InlineData(1001, "-o", "out")]
+        [InlineData(1002, "-i", "missing", "-o", "out")]
+        [InlineData(1003, "-i", ".")]
+        public void ArgumentErrorsGiveTheirResult(int expected, params string[] args)
+        {
+            Assert.Equal(expected, typeof(ArrangeSourceCode).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+        }
+
+        [Fact]
+        public void VersionIsPrinted()
+        {
+            var run = Run("--version");
+
+            Assert.Equal(0, run.exitCode);
+            Assert.Contains(run.output.Split('\n'), line => line.StartsWith("Version "));
         }
     }
 }
