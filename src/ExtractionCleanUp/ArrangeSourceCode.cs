@@ -117,7 +117,7 @@ namespace ToolsResearch
 
                                 for (int i = t1.FirstTokenIndex; i < t1.LastTokenIndex; i++)
                                 {
-                                    if (typeCode[i].TokenType == TSqlTokenType.Procedure)
+                                    if (typeCode[i].TokenType == TSqlTokenType.Procedure || typeCode[i].TokenType == TSqlTokenType.Proc)
                                     {
                                         idx = i + 1;
                                         break;
@@ -127,19 +127,6 @@ namespace ToolsResearch
                                 var sql = $"CREATE PROCEDURE {t1.ToSqlString(idx, true)}";
 
                                 writeCode(schema, "procedure", fileName, sql);
-
-                            }
-                            else if (statement is FunctionStatementBody t2)
-                            {
-                                var schema = GetSchema(t2.Name);
-                                var fileName = t2.Name.BaseIdentifier.ToSnowSqlString();
-
-
-                                var sql = t2.ToSqlString(null, true);
-
-                                writeCode(schema, "function", fileName, sql);
-
-
 
                             }
                             else if (statement is CreateFunctionStatement t2a)
@@ -157,6 +144,19 @@ namespace ToolsResearch
                                 }
 
                                 writeCode(schema, "function", fileName, sql);
+
+                            }
+                            else if (statement is FunctionStatementBody t2)
+                            {
+                                var schema = GetSchema(t2.Name);
+                                var fileName = t2.Name.BaseIdentifier.ToSnowSqlString();
+
+
+                                var sql = t2.ToSqlString(null, true);
+
+                                writeCode(schema, "function", fileName, sql);
+
+
 
                             }
                             else if (statement is CreateTableStatement t3)

@@ -44,6 +44,8 @@ CREATE PROCEDURE dbo.P1 AS /* a /* b */ c */ SELECT 1;
 GO
 ALTER PROCEDURE dbo.P2 AS SELECT 2;
 GO
+ALTER PROC dbo.P3 AS SELECT 3;
+GO
 CREATE FUNCTION dbo.AddOne(@x INT) RETURNS INT AS BEGIN RETURN @x + 1; END
 GO
 CREATE TABLE NoSchema (Id INT);
@@ -67,6 +69,8 @@ SELECT 1;
             Assert.Equal("CREATE PROCEDURE dbo.P1 AS /*** a ** b ** c ***/ SELECT 1;", Extracted("procedure/dbo/p1.sql"));
             Assert.StartsWith("CREATE PROCEDURE", Extracted("procedure/dbo/p2.sql"));
             Assert.DoesNotContain("ALTER", Extracted("procedure/dbo/p2.sql"));
+            Assert.StartsWith("CREATE PROCEDURE", Extracted("procedure/dbo/p3.sql"));
+            Assert.DoesNotContain("ALTER", Extracted("procedure/dbo/p3.sql"));
             Assert.Equal("CREATE FUNCTION dbo.AddOne(@x INT) RETURNS INT AS BEGIN RETURN @x + 1; END", Extracted("function/dbo/addone.sql"));
             Assert.Equal("CREATE TABLE NoSchema (Id INT);", Extracted("table/unknown/noschema.sql"));
             Assert.Equal("CREATE TABLE dbo.Dynamic (Id INT)", Extracted("table/dbo/dynamic.sql"));
@@ -77,7 +81,22 @@ SELECT 1;
             Assert.Equal(3, report.Length);
             Assert.Equal("FILENAME|ERRORS|EXTRACTED|FILES", report[0]);
             Assert.Contains($"{bad}|1|0|", report);
-            Assert.Contains(report, row => row.StartsWith($"{good}|0|7|") && row.Contains(Path.Combine(output, "table", "dbo", "dynamic.sql")));
+            Assert.Contains(report, row => row.StartsWith($"{good}|0|8|") && row.Contains(Path.Combine(output, "table", "dbo", "dynamic.sql")));
+        }
+
+        [Fact]
+        public void PrettyPrintsTablesAndFunctions()
+        {
+            Input("objects.sql", @"CREATE TABLE dbo.Customers (Id INT NOT NULL, [Name] NVARCHAR(100));
+GO
+CREATE FUNCTION dbo.AddOne(@x INT) RETURNS INT AS BEGIN RETURN @x + 1; END
+");
+            var output = Path.Combine(root, "out");
+
+            Run("-i", Path.Combine(root, "in"), "-o", output, "--pretty", "yes");
+
+            Assert.StartsWith("CREATE TABLE dbo.Customers (\n    Id ", File.ReadAllText(Path.Combine(output, "table/dbo/customers.sql")));
+            Assert.StartsWith("CREATE FUNCTION dbo.AddOne\n", File.ReadAllText(Path.Combine(output, "function/dbo/addone.sql")));
         }
 
         [Theory]
