@@ -109,12 +109,13 @@ CREATE FUNCTION dbo.AddOne(@x INT) RETURNS INT AS BEGIN RETURN @x + 1; END
         }
 
         [Fact]
-        public void VersionIsPrinted()
+        public void HelpAndVersionArePrinted()
         {
             var run = Run("--version");
 
             Assert.Equal(0, run.exitCode);
             Assert.Contains(run.output.Split('\n'), line => line.StartsWith("Version "));
+            Assert.Contains("-i|--inputDir", Run("--help").output);
         }
     }
 }
