@@ -272,7 +272,7 @@ namespace ToolsResearch
                         if (m1.Groups[1].Value == "$")
                         {
                             varName = m1.Groups[1].Value + m1.Groups[2].Value;
-                            sqlCode += code.Replace(varName, m1.Groups[2].Value) + ";";
+                            sqlCode += Regex.Replace(code, Regex.Escape(varName) + @"\b", m1.Groups[2].Value) + ";";
                         }
                         else
                         {
@@ -305,7 +305,7 @@ namespace ToolsResearch
                 foreach (var var in _registerVariables)
                 {
                     // Comment Initialisation
-                    sqlCode = sqlCode.Replace(var.Key, "/* " + var.Key + " = */ " + var.Value);
+                    sqlCode = Regex.Replace(sqlCode, Regex.Escape(var.Key) + @"\b", m => "/* " + var.Key + " = */ " + var.Value);
                 }
 
                 // Remove unused blocks - Set variables

@@ -30,6 +30,8 @@ namespace ToolsResearch.Tests
         {
             Assert.Equal("SELECT /* $v = */ 5;", Utils.ReplaceSqlVariables("SET $v = 5;\nSELECT $v;"));
             Assert.Equal("SET w = 1;\nSET w = 2;\nSELECT $w;", Utils.ReplaceSqlVariables("SET $w = 1;\nSET $w = 2;\nSELECT $w;"));
+            Assert.Equal("SELECT /* $v = */ 5, /* $vx = */ 6;", Utils.ReplaceSqlVariables("SET $v = 5;\nSET $vx = 6;\nSELECT $v, $vx;"));
+            Assert.Equal("SET w = 1;\n\nSET w = /* $wx = */ 2;\n\nSELECT $w;", Utils.ReplaceSqlVariables("SET $wx = 2;\nSET $w = 1;\nSET $w = $wx;\nSELECT $w;"));
         }
     }
 }
