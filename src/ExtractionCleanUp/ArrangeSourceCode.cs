@@ -87,7 +87,7 @@ namespace ToolsResearch
                         foreach (var error in parsedFile.errors)
                         {
                             CurrentArrangedFile.AddError(error);
-                            Console.Error.WriteLine(String.Format($"{error.Message} at Line: {error.Line} Column: {error.Column}") );
+                            Console.Error.WriteLine($"{error.Message} at Line: {error.Line} Column: {error.Column}");
                         }
 
                     }

@@ -57,7 +57,7 @@ END
 GO
 SELECT 1;
 ");
-            var bad = Input("bad.sql", "CREATE TABLE (");
+            var bad = Input("bad.sql", "CREATE TABLE {");
             var output = Path.Combine(root, "out");
 
             var run = Run("-i", Path.Combine(root, "in"), "-o", output);
