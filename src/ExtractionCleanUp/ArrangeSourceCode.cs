@@ -106,36 +106,36 @@ namespace ToolsResearch
 
                         foreach (var statement in expandedList)
                         {
-                            if (statement is AlterProcedureStatement t1)
+                            if (statement is AlterProcedureStatement alterProcedure)
                             {
-                                var schema = GetSchema(t1.ProcedureReference.Name);
-                                var fileName = t1.ProcedureReference.Name.BaseIdentifier.ToSnowSqlString();
+                                var schema = GetSchema(alterProcedure.ProcedureReference.Name);
+                                var fileName = alterProcedure.ProcedureReference.Name.BaseIdentifier.ToSnowSqlString();
 
-                                var typeCode = t1.ScriptTokenStream.ToList();
+                                var tokens = alterProcedure.ScriptTokenStream.ToList();
 
-                                var idx = t1.FirstTokenIndex;
+                                var idx = alterProcedure.FirstTokenIndex;
 
-                                for (int i = t1.FirstTokenIndex; i < t1.LastTokenIndex; i++)
+                                for (int i = alterProcedure.FirstTokenIndex; i < alterProcedure.LastTokenIndex; i++)
                                 {
-                                    if (typeCode[i].TokenType == TSqlTokenType.Procedure || typeCode[i].TokenType == TSqlTokenType.Proc)
+                                    if (tokens[i].TokenType == TSqlTokenType.Procedure || tokens[i].TokenType == TSqlTokenType.Proc)
                                     {
                                         idx = i + 1;
                                         break;
                                     }
                                 }
 
-                                var sql = $"CREATE PROCEDURE {t1.ToSqlString(idx, true)}";
+                                var sql = $"CREATE PROCEDURE {alterProcedure.ToSqlString(idx, true)}";
 
                                 writeCode(schema, "procedure", fileName, sql);
 
                             }
-                            else if (statement is CreateFunctionStatement t2a)
+                            else if (statement is CreateFunctionStatement createFunction)
                             {
-                                var schema = GetSchema(t2a.Name);
-                                var fileName = t2a.Name.BaseIdentifier.ToSnowSqlString();
+                                var schema = GetSchema(createFunction.Name);
+                                var fileName = createFunction.Name.BaseIdentifier.ToSnowSqlString();
 
 
-                                var sql = t2a.ToSqlString(null, true);
+                                var sql = createFunction.ToSqlString(null, true);
 
                                 if (prettier)
                                 {
@@ -146,23 +146,23 @@ namespace ToolsResearch
                                 writeCode(schema, "function", fileName, sql);
 
                             }
-                            else if (statement is FunctionStatementBody t2)
+                            else if (statement is FunctionStatementBody functionBody)
                             {
-                                var schema = GetSchema(t2.Name);
-                                var fileName = t2.Name.BaseIdentifier.ToSnowSqlString();
+                                var schema = GetSchema(functionBody.Name);
+                                var fileName = functionBody.Name.BaseIdentifier.ToSnowSqlString();
 
 
-                                var sql = t2.ToSqlString(null, true);
+                                var sql = functionBody.ToSqlString(null, true);
 
                                 writeCode(schema, "function", fileName, sql);
 
 
 
                             }
-                            else if (statement is CreateTableStatement t3)
+                            else if (statement is CreateTableStatement createTable)
                             {
-                                var schema = GetSchema(t3.SchemaObjectName);
-                                var fileName = t3.SchemaObjectName.BaseIdentifier.ToSnowSqlString();
+                                var schema = GetSchema(createTable.SchemaObjectName);
+                                var fileName = createTable.SchemaObjectName.BaseIdentifier.ToSnowSqlString();
 
                                 var sql = statement.ToSqlString(null, true);
 
@@ -175,10 +175,10 @@ namespace ToolsResearch
                                 writeCode(schema, "table", fileName, sql);
 
                             }
-                            else if (statement is CreateViewStatement t4)
+                            else if (statement is CreateViewStatement createView)
                             {
-                                var schema = GetSchema(t4.SchemaObjectName);
-                                var fileName = t4.SchemaObjectName.BaseIdentifier.ToSnowSqlString().Replace("\"", "");
+                                var schema = GetSchema(createView.SchemaObjectName);
+                                var fileName = createView.SchemaObjectName.BaseIdentifier.ToSnowSqlString().Replace("\"", "");
 
                                 var sql = statement.ToSqlString(null, true);
 
@@ -191,12 +191,12 @@ namespace ToolsResearch
                                 writeCode(schema, "view", fileName, sql);
 
                             }
-                            else if (statement is CreateProcedureStatement t5)
+                            else if (statement is CreateProcedureStatement createProcedure)
                             {
-                                var schema = GetSchema(t5.ProcedureReference.Name);
-                                var fileName = t5.ProcedureReference.Name.BaseIdentifier.ToSnowSqlString();
+                                var schema = GetSchema(createProcedure.ProcedureReference.Name);
+                                var fileName = createProcedure.ProcedureReference.Name.BaseIdentifier.ToSnowSqlString();
 
-                                string sql = t5.ToSqlString(null, true);
+                                string sql = createProcedure.ToSqlString(null, true);
 
 
                                 if (prettier)
