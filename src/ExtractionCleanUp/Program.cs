@@ -73,14 +73,14 @@ namespace ToolsResearch
                     }
                 }
 
-                string intext = inputDir.Value();
-                string outxt = outDir.Value();
+                string inputPath = inputDir.Value();
+                string outputPath = outDir.Value();
 
-                ArrangeSourceCode arrange = new ArrangeSourceCode(intext, outxt);
+                ArrangeSourceCode arrange = new ArrangeSourceCode(inputPath, outputPath);
 
                 arrange.Go(optionPrettier);
 
-                using var w = new StreamWriter(File.Create(Path.Combine(outxt, "arrange_report.csv")));
+                using var w = new StreamWriter(File.Create(Path.Combine(outputPath, "arrange_report.csv")));
 
                 arrange.DoReport(w);
 
