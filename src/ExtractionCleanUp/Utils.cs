@@ -302,17 +302,16 @@ namespace ToolsResearch
             if (_registerVariables.Count > 0)
             {
                 // Remove All unused to initialisation of variables and their references
-                foreach (var var in _registerVariables)
+                foreach (var variable in _registerVariables)
                 {
                     // Comment Initialisation
-                    sqlCode = Regex.Replace(sqlCode, Regex.Escape(var.Key) + @"\b", m => "/* " + var.Key + " = */ " + var.Value);
+                    sqlCode = Regex.Replace(sqlCode, Regex.Escape(variable.Key) + @"\b", m => "/* " + variable.Key + " = */ " + variable.Value);
                 }
 
                 // Remove unused blocks - Set variables
                 string[] newArrSqlCode = sqlCode.Split(codeSplitter);
 
                 sqlCode = string.Empty;
-                pattern1 = @"(?<!UPDATE\s*\w+\s*)SET\s+(\$?)(\w+)\s*=\s+(.*\n*)";
 
                 foreach (var code in newArrSqlCode)
                 {
